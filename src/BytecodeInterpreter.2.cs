@@ -2,6 +2,14 @@ using System.Reflection;
 
 public partial class BytecodeInterpreter {
     private sealed partial class IndirectLoader : BytecodeInterpreter.ExprNode {
+        private nuint address;
+        private BytecodeInterpreter.StackValue target;
+        public IndirectLoader(nuint address) {
+            this.SetFromObject(address);
+        }
+        public override object GetBoxed() {
+            return this.address;
+        }
         public override float AsSingle() {
             return target.AsSingle ();
         }
@@ -118,6 +126,10 @@ public partial class BytecodeInterpreter {
     private sealed partial class TypedObjectAccessor : BytecodeInterpreter.StackValue {
         private System.Type valueType;
         private object boxedValue;
+        public TypedObjectAccessor(object value, System.Type type) {
+            this.boxedValue = value;
+            this.valueType = type;
+        }
         public override BytecodeInterpreter.StackValue Clone() {
             return new BytecodeInterpreter.TypedObjectAccessor(this.boxedValue, this.valueType);
         }
@@ -163,6 +175,9 @@ public partial class BytecodeInterpreter {
     }
     private sealed class ReturnSignal : BytecodeInterpreter.ExprNode {
         private BytecodeInterpreter.StackValue inner;
+        public ReturnSignal(BytecodeInterpreter.StackValue inner) {
+            this.inner = inner;
+        }
         public override System.Type GetValueType() {
             return inner.GetValueType ();
         }
@@ -252,7 +267,7 @@ public partial class BytecodeInterpreter {
     }
     private sealed class EvalStack : BytecodeInterpreter.ValueStore {
         private int limit;
-        private System.Collections.Generic.List<BytecodeInterpreter.StackValue> items;
+        private System.Collections.Generic.List<BytecodeInterpreter.StackValue> items = new System.Collections.Generic.List<BytecodeInterpreter.StackValue>();
         public BytecodeInterpreter.StackValue GetItem(int index) {
             if (index < 0)
                 index += items.Count - 1;
@@ -319,8 +334,29 @@ public partial class BytecodeInterpreter {
     }
     private sealed partial class Int32Value : BytecodeInterpreter.ExprNode {
         private int intValue;
+        public Int32Value(int value) {
+            this.intValue = value;
+        }
         public override int AsInt32() {
             return intValue;
+        }
+        public override BytecodeInterpreter.StackValue Clone() {
+            return new BytecodeInterpreter.Int32Value(this.intValue);
+        }
+        public override uint AsUInt32() {
+            return (uint)this.intValue;
+        }
+        public override ulong AsUInt64() {
+            return (ulong)this.intValue;
+        }
+        public override short AsInt16() {
+            return (short)this.intValue;
+        }
+        public override ushort AsUInt16() {
+            return (ushort)this.intValue;
+        }
+        public override nint AsIntPtr() {
+            return this.intValue;
         }
         public static BytecodeInterpreter.StackValue CombineNor(BytecodeInterpreter.StackValue left, BytecodeInterpreter.StackValue right) {
             // This equals ~(left | right). For example, 0 and 0 give 0xFFFFFFFF (value -1, sign

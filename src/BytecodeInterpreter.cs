@@ -6,6 +6,44 @@ public partial class BytecodeInterpreter
 {
     private sealed partial class EnumValueAccessor : ExprNode
     {
+        private Enum enumValue;
+
+        private StackValue inner;
+
+        public EnumValueAccessor(Enum value)
+        {
+            this.SetFromObject(value);
+        }
+
+        public override object GetBoxed()
+        {
+            return this.enumValue;
+        }
+
+        public override StackValue Clone()
+        {
+            return new EnumValueAccessor(this.enumValue);
+        }
+
+        /// <summary>
+        /// Enums of 32 bits or fewer give an Int32Value and 64-bit ones an ArithmeticOps. Unsigned
+        /// ones keep their bits, so a uint enum of 0xFFFFFFFF gives -1.
+        /// </summary>
+        private StackValue CreateFromEnum(Enum value)
+        {
+            switch (value.GetTypeCode())
+            {
+                case TypeCode.Int64:
+                    return new ArithmeticOps(Convert.ToInt64(value));
+                case TypeCode.UInt64:
+                    return new ArithmeticOps((long)Convert.ToUInt64(value));
+                case TypeCode.UInt32:
+                    return new Int32Value((int)Convert.ToUInt32(value));
+                default:
+                    return new Int32Value(Convert.ToInt32(value));
+            }
+        }
+
         public override uint AsUInt32()
         {
             return this.inner.AsUInt32();
@@ -135,6 +173,11 @@ public partial class BytecodeInterpreter
     private sealed partial class ComparisonOperator : ExprNode
     {
         private double storedDouble;
+
+        public ComparisonOperator(double value)
+        {
+            this.storedDouble = value;
+        }
 
         public override void SetFromObject(object value)
         {
@@ -279,11 +322,11 @@ public partial class BytecodeInterpreter
                 {
                     flags |= 16;
                 }
-                // The unsigned path only. When the raw bits reach 2^63 as an unsigned number, they
-                // are rebuilt by subtracting 2^63 and adding long.MinValue.
-                if (!((double)raw < 9.223372036854776E+18))
+                // The unsigned path only. When the number reaches 2^63, the raw bits are rebuilt
+                // from it by subtracting 2^63 and adding long.MinValue.
+                if (!(number < 9.223372036854776E+18))
                 {
-                    raw = (ulong)((long)(ulong)((double)(long)raw - 9.223372036854776E+18) + long.MinValue);
+                    raw = (ulong)((long)(ulong)(number - 9.223372036854776E+18) + long.MinValue);
                 }
             }
             else
@@ -606,5 +649,143 @@ public partial class BytecodeInterpreter
     private sealed partial class ByteValue : StackValue
     {
         private byte storedByte;
+
+        public ByteValue(byte value)
+        {
+            this.storedByte = value;
+        }
+
+        public override object GetBoxed()
+        {
+            return this.storedByte;
+        }
+
+        public override void SetFromObject(object value)
+        {
+            this.storedByte = Convert.ToByte(value);
+        }
+
+        public override StackValue Clone()
+        {
+            return new ByteValue(this.storedByte);
+        }
+
+        public override ExprNode CreateWrapper()
+        {
+            return new Int32Value(this.storedByte);
+        }
+    }
+
+    /// <summary>
+    /// A value that stands on the evaluation stack as it is, so pushing it neither wraps nor
+    /// clones it.
+    /// </summary>
+    private abstract class ExprNode : StackValue
+    {
+        public override ExprNode CreateWrapper()
+        {
+            return this;
+        }
+    }
+
+    private abstract class MemberAccessor : ExprNode
+    {
+    }
+
+    private abstract class ValueStore
+    {
+        public abstract void SetValue(int count);
+
+        public abstract int GetValue();
+    }
+
+    private sealed class ArithmeticOps : ExprNode
+    {
+        private long storedInt64;
+
+        public ArithmeticOps(long value)
+        {
+            this.storedInt64 = value;
+        }
+
+        public override object GetBoxed()
+        {
+            return this.storedInt64;
+        }
+
+        public override void SetFromObject(object value)
+        {
+            this.storedInt64 = Convert.ToInt64(value);
+        }
+
+        public override StackValue Clone()
+        {
+            return new ArithmeticOps(this.storedInt64);
+        }
+
+        public override int AsInt32()
+        {
+            return (int)this.storedInt64;
+        }
+
+        public override uint AsUInt32()
+        {
+            return (uint)this.storedInt64;
+        }
+
+        public override short AsInt16()
+        {
+            return (short)this.storedInt64;
+        }
+
+        public override ushort AsUInt16()
+        {
+            return (ushort)this.storedInt64;
+        }
+
+        public override byte AsByte()
+        {
+            return (byte)this.storedInt64;
+        }
+
+        public override sbyte AsSByte()
+        {
+            return (sbyte)this.storedInt64;
+        }
+
+        public override ulong AsUInt64()
+        {
+            return (ulong)this.storedInt64;
+        }
+
+        public override nint AsIntPtr()
+        {
+            return (nint)this.storedInt64;
+        }
+    }
+
+    private sealed class ArithmeticOperations : ExprNode
+    {
+        private nint storedIntPtr;
+
+        public ArithmeticOperations(nint value)
+        {
+            this.storedIntPtr = value;
+        }
+
+        public override object GetBoxed()
+        {
+            return this.storedIntPtr;
+        }
+
+        public override void SetFromObject(object value)
+        {
+            this.storedIntPtr = (nint)value;
+        }
+
+        public override StackValue Clone()
+        {
+            return new ArithmeticOperations(this.storedIntPtr);
+        }
     }
 }

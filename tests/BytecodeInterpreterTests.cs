@@ -1,0 +1,255 @@
+using System;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using Xunit;
+
+public partial class BytecodeInterpreter
+{
+    public class EvalStackTests
+    {
+        [Fact]
+        public void PushesWrappersPopsAndTrimsToReservedSlots()
+        {
+            EvalStack stack = new EvalStack();
+            stack.Add(new Int16Value(-5));
+            stack.Add(new ByteValue(200));
+            stack.Add(new TypedObjectAccessor(null, typeof(int*)));
+            ReturnSignal signal = new ReturnSignal(new Int32Value(1));
+            stack.Add(signal);
+
+            Assert.Equal(-5, Assert.IsType<Int32Value>(stack.GetItem(0)).AsInt32());
+            Assert.Equal(200, Assert.IsType<Int32Value>(stack.GetItem(1)).AsInt32());
+            Assert.Equal(IntPtr.Zero, Assert.IsType<ArithmeticOperations>(stack.GetItem(2)).AsIntPtr());
+            Assert.Same(signal, stack.GetLast());
+            Assert.Equal(200, stack.GetItem(-2).AsInt32());
+            stack.SetItem(-3, new Int32Value(7));
+            Assert.Equal(7, stack.GetItem(0).AsInt32());
+
+            Assert.Same(signal, stack.RemoveLast());
+            Assert.Equal(3, stack.GetValue());
+            stack.SetValue(2);
+            Assert.Null(stack.GetItem(1));
+            Assert.Equal(7, stack.GetItem(2).AsInt32());
+            stack.TrimToLimit();
+            Assert.Equal(2, stack.GetValue());
+            stack.RemoveLast();
+            stack.RemoveLast();
+            Assert.Throws<ArgumentOutOfRangeException>(() => stack.RemoveLast());
+        }
+    }
+
+    public class ValueTests
+    {
+        public enum Color { Red = 1, Green = 2 }
+
+        public enum Mask : uint { All = 0xFFFFFFFF }
+
+        public enum Wide : ulong { All = ulong.MaxValue }
+
+        [Fact]
+        public void IntegersKeepBitsAndConvertWhenSet()
+        {
+            Assert.Equal(44, new Int32Value(300).AsByte());
+            Assert.Equal(4294967295u, new Int32Value(-1).AsUInt32());
+            Assert.Equal(ulong.MaxValue, new Int32Value(-1).AsUInt64());
+            Assert.Equal(5, new ArithmeticOps(0x100000005).AsInt32());
+            Assert.Equal(ulong.MaxValue, new ArithmeticOps(-1).AsUInt64());
+
+            Int32Value value = new Int32Value(0);
+            value.SetFromObject(2.5);
+            Assert.Equal(2, value.AsInt32());
+            Assert.Throws<OverflowException>(() => new Int16Value(0).SetFromObject(40000));
+        }
+
+        [Fact]
+        public void DoubleArithmeticFollowsFloatingPointRules()
+        {
+            StackValue seven = new ComparisonOperator(7);
+            StackValue three = new Int32Value(3);
+            StackValue zero = new Int32Value(0);
+            Assert.Equal(10.0, ComparisonOperator.Add(seven, three).AsDouble());
+            Assert.Equal(21.0, ComparisonOperator.Multiply(seven, three).AsDouble());
+            Assert.Equal(double.PositiveInfinity, ComparisonOperator.Divide(seven, zero).AsDouble());
+            Assert.True(double.IsNaN(ComparisonOperator.Remainder(seven, zero).AsDouble()));
+            Assert.Equal(-1.0, ComparisonOperator.Remainder(ComparisonOperator.Negate(seven), three).AsDouble());
+            Assert.True(new ComparisonOperator(double.NaN).AsBoolean());
+
+            ArithmeticOps allBits = new ArithmeticOps(-1);
+            Assert.Equal(-1.0, ComparisonOperator.FromUInt64(allBits).AsDouble());
+            allBits.WriteInt32(4);
+            Assert.Equal(1.8446744073709552E+19, ComparisonOperator.FromUInt64(allBits).AsDouble());
+        }
+
+        [Fact]
+        public void EnumsConvertThroughTheirNumberAndMethodsGiveTheirEntryPoint()
+        {
+            EnumValueAccessor value = new EnumValueAccessor(Color.Green);
+            Assert.Equal(2.0, value.AsDouble());
+            value.SetFromObject(Color.Red);
+            Assert.Equal(1u, value.AsUInt32());
+            Assert.Equal(-1.0, new EnumValueAccessor(Mask.All).AsDouble());
+            Assert.Equal(-1.0, new EnumValueAccessor(Wide.All).AsDouble());
+            Assert.Throws<ArgumentException>(() => value.SetFromObject(null));
+            Assert.Throws<InvalidCastException>(() => value.SetFromObject(3));
+
+            MethodInfo method = typeof(ValueTests).GetMethod(nameof(this.IntegersKeepBitsAndConvertWhenSet));
+            MethodBaseValue methodValue = new MethodBaseValue(method);
+            Assert.Same(method, methodValue.GetBoxed());
+            Assert.Equal(method.MethodHandle.GetFunctionPointer(), methodValue.AsIntPtr());
+        }
+    }
+
+    public class FlagTests
+    {
+        private static StackValue Flagged(StackValue value, int flags)
+        {
+            value.WriteInt32(flags);
+            return value;
+        }
+
+        [Fact]
+        public void ComparisonsSetEqualAndLessFlags()
+        {
+            Assert.Equal(8, ComparisonOperator.CompareDoubles(new Int32Value(2), new ComparisonOperator(2)).AsInt32());
+            Assert.Equal(64, ComparisonOperator.CompareDoubles(new Int32Value(1), new ComparisonOperator(2)).AsInt32());
+            Assert.Equal(0, ComparisonOperator.CompareDoubles(new Int32Value(3), new ComparisonOperator(2)).AsInt32());
+            Assert.Equal(0, ComparisonOperator.CompareDoubles(new ComparisonOperator(double.NaN), new Int32Value(2)).AsInt32());
+
+            Assert.Equal(64, Int32Value.CombineOr(new Int32Value(-1), new Int32Value(1)).AsInt32());
+            Assert.Equal(0, Int32Value.CombineOr(new Int32Value(-1), Flagged(new Int32Value(1), 4)).AsInt32());
+            Assert.Equal(8, Int32Value.CombineOr(new Int32Value(-1), Flagged(new Int32Value(-1), 4)).AsInt32());
+
+            StackValue nor = Int32Value.CombineNor(new Int32Value(0), new Int32Value(0));
+            Assert.Equal(0xFFFFFFFFu, nor.AsUInt32());
+            Assert.Equal(64, nor.ReadInt32());
+            Assert.Equal(8, Int32Value.CombineNor(new Int32Value(-1), new Int32Value(5)).ReadInt32());
+        }
+
+        [Fact]
+        public void CastAndCoerceChecksReportFlags()
+        {
+            Assert.Equal(8, StackValue.CastToType(new TypedObjectAccessor(null, typeof(string)), typeof(string)).AsInt32());
+            Assert.Equal(8, StackValue.CastToType(new Int32Value(1), typeof(ValueType)).AsInt32());
+            Assert.Equal(0, StackValue.CastToType(new Int32Value(1), typeof(string)).AsInt32());
+
+            Assert.Equal(16, StackValue.CoerceToInt32(new ComparisonOperator(double.NaN)).AsInt32());
+            Assert.Equal(16, StackValue.CoerceToInt32(new ComparisonOperator(double.NegativeInfinity)).AsInt32());
+            Assert.Equal(0, StackValue.CoerceToInt32(new ComparisonOperator(1e300)).AsInt32());
+            Assert.Equal(16, StackValue.CoerceToInt32(Flagged(new ComparisonOperator(1e300), 4)).AsInt32());
+        }
+
+        [Fact]
+        public void NarrowingReportsOverflowInFlag16()
+        {
+            StackValue reduced = Int16Value.ReduceToShort(new Int32Value(70000));
+            Assert.Equal(4464, reduced.AsInt32());
+            Assert.Equal(16, reduced.ReadInt32());
+            Assert.Equal(16, Int16Value.ReduceToShort(new Int32Value(-1)).ReadInt32());
+            Assert.Equal(0, Int16Value.ReduceToShort(new Int32Value(5)).ReadInt32());
+
+            StackValue signed = ComparisonOperator.ToLongValue(new ComparisonOperator(-5));
+            Assert.Equal(-5L, signed.AsInt64());
+            Assert.Equal(0, signed.ReadInt32());
+            Assert.Equal(16, ComparisonOperator.ToLongValue(new ComparisonOperator(1e19)).ReadInt32());
+
+            StackValue unsigned = ComparisonOperator.ToLongValue(Flagged(new ComparisonOperator(1e19), 4));
+            Assert.Equal(10000000000000000000UL, unsigned.AsUInt64());
+            Assert.Equal(0, unsigned.ReadInt32());
+            Assert.Equal(15000000000000000000UL, ComparisonOperator.ToLongValue(Flagged(new ComparisonOperator(1.5e19), 4)).AsUInt64());
+            Assert.Equal(16, ComparisonOperator.ToLongValue(Flagged(new ComparisonOperator(-1), 4)).ReadInt32());
+        }
+    }
+
+    public class ReferenceTests
+    {
+        [StructLayout(LayoutKind.Sequential)]
+        public struct Pair
+        {
+            public int First;
+            public int Second;
+        }
+
+        public class Holder
+        {
+            public int Count;
+        }
+
+        [Fact]
+        public void IndirectLoaderReadsItsAddress()
+        {
+            IndirectLoader loader = new IndirectLoader(0x1234);
+            Assert.Equal(0x1234L, loader.AsInt64());
+            Assert.Equal(0x34, loader.AsByte());
+            Assert.True(loader.AsBoolean());
+            Assert.False(new IndirectLoader(0).AsBoolean());
+            Assert.Throws<InvalidCastException>(() => loader.SetFromObject(0x1234L));
+        }
+
+        [Fact]
+        public unsafe void StructFieldsAreReadThroughUnmanagedAddresses()
+        {
+            IntPtr memory = Marshal.AllocHGlobal(Marshal.SizeOf<Pair>());
+            try
+            {
+                Marshal.StructureToPtr(new Pair { First = 3, Second = 9 }, memory, false);
+                FieldInfo second = typeof(Pair).GetField("Second");
+                Assert.Equal(9, new FieldAccessor(second, new IndirectLoader((nuint)(nint)memory)).GetBoxed());
+
+                EvalStack stack = new EvalStack();
+                stack.Add(new TypedObjectAccessor(Pointer.Box((void*)memory, typeof(Pair*)), typeof(Pair*)));
+                Assert.Equal(9, new FieldAccessor(second, stack.GetLast()).GetBoxed());
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(memory);
+            }
+        }
+
+        [Fact]
+        public void ArrayAccessorNarrowsToTheElementType()
+        {
+            short[] shorts = new short[1];
+            new ArrayAccessor(shorts, 0).SetFromObject(300);
+            Assert.Equal((short)300, shorts[0]);
+            Assert.Throws<OverflowException>(() => new ArrayAccessor(new byte[1], 0).SetFromObject(300));
+            object[] strings = new string[1];
+            Assert.Equal(typeof(string), new ArrayAccessor(strings, 0).GetValueType());
+        }
+
+        [Fact]
+        public void FieldAccessorWritesClassFieldsAndStructsInArrays()
+        {
+            Holder holder = new Holder();
+            FieldAccessor count = new FieldAccessor(typeof(Holder).GetField("Count"), new TypedObjectAccessor(holder, typeof(Holder)));
+            count.SetFromObject(5);
+            Assert.Equal(5, holder.Count);
+            Assert.Equal(5, count.GetBoxed());
+
+            Pair[] pairs = new Pair[2];
+            new FieldAccessor(typeof(Pair).GetField("First"), new ArrayAccessor(pairs, 1)).SetFromObject(7);
+            Assert.Equal(7, pairs[1].First);
+        }
+
+        [Fact]
+        public void CopyAccessorHandsOnTheSourcesConvertedValue()
+        {
+            short[] source = new short[1];
+            double[] destination = new double[1];
+            new CopyAccessor(new ArrayAccessor(source, 0), new ArrayAccessor(destination, 0)).SetFromObject(2.7);
+            Assert.Equal((short)3, source[0]);
+            Assert.Equal(3.0, destination[0]);
+        }
+
+        [Fact]
+        public void ReturnSignalGoesThroughWhatItWrapsAndIsNeverCloned()
+        {
+            int[] cells = new int[1];
+            ReturnSignal signal = new ReturnSignal(new ArrayAccessor(cells, 0));
+            signal.SetFromObject(4);
+            Assert.Equal(4, cells[0]);
+            cells[0] = 6;
+            Assert.Equal(6, signal.AsInt32());
+            Assert.Throws<InvalidOperationException>(() => signal.Clone());
+        }
+    }
+}

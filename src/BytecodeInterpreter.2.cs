@@ -228,7 +228,9 @@ public partial class BytecodeInterpreter {
             return result;
         }
         public override bool IsNonZero() {
-            return inner.IsNonZero ();
+            var result = inner.IsNonZero ();
+            System.Threading.Thread.MemoryBarrier ();
+            return result;
         }
         public override double AsDouble() {
             var result = inner.AsDouble ();

@@ -6,11 +6,11 @@ public partial class BytecodeInterpreter
     {
         EvalStack stack = new EvalStack();
         stack.Add(new Int16Value(-2));
-        stack.Add(new ComparisonOperator(1.5));
+        stack.Add(new DoubleValue(1.5));
         StackValue right = stack.RemoveLast();
         StackValue left = stack.RemoveLast();
-        Console.WriteLine("-2 + 1.5 = " + ComparisonOperator.Add(left, right).AsDouble());
-        Console.WriteLine("compare flags: " + ComparisonOperator.CompareDoubles(left, right).AsInt32());
+        Console.WriteLine("-2 + 1.5 = " + DoubleValue.Add(left, right).AsDouble());
+        Console.WriteLine("compare flags: " + DoubleValue.CompareDoubles(left, right).AsInt32());
 
         short[] cells = new short[2];
         new ArrayAccessor(cells, 1).SetFromObject(300);

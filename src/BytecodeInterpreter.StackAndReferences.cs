@@ -1,70 +1,70 @@
 using System.Reflection;
 
 public partial class BytecodeInterpreter {
-    private sealed partial class IndirectLoader : BytecodeInterpreter.ExprNode {
+    private sealed partial class UIntPtrValue : BytecodeInterpreter.ExprNode {
         private nuint address;
-        private BytecodeInterpreter.StackValue target;
-        public IndirectLoader(nuint address) {
+        private BytecodeInterpreter.StackValue addressValue;
+        public UIntPtrValue(nuint address) {
             this.SetFromObject(address);
         }
         public override object GetBoxed() {
             return this.address;
         }
         public override float AsSingle() {
-            return target.AsSingle ();
+            return addressValue.AsSingle ();
         }
         public override nuint AsUIntPtr() {
             return this.address;
         }
         public override long AsInt64() {
-            return this.target.AsInt64();
+            return this.addressValue.AsInt64();
         }
         public override ushort AsUInt16() {
-            return this.target.AsUInt16();
+            return this.addressValue.AsUInt16();
         }
         public override uint AsUInt32() {
-            return this.target.AsUInt32();
+            return this.addressValue.AsUInt32();
         }
         public override byte AsByte() {
-            return this.target.AsByte();
+            return this.addressValue.AsByte();
         }
         private static BytecodeInterpreter.StackValue CreateFromPointer(System.UIntPtr pointer) {
             // UIntPtr.ToUInt32 throws OverflowException in a 64-bit process once an address
             // exceeds 32 bits, so the pointer size picks the branch. On 32 bits the unchecked cast
             // makes addresses of 0x80000000 and above negative.
-            return System.IntPtr.Size == 4? new BytecodeInterpreter.Int32Value((int)pointer.ToUInt32()): new BytecodeInterpreter.ArithmeticOps((long)pointer.ToUInt64());
+            return System.IntPtr.Size == 4? new BytecodeInterpreter.Int32Value((int)pointer.ToUInt32()): new BytecodeInterpreter.Int64Value((long)pointer.ToUInt64());
         }
         public override double AsDouble() {
-            return this.target.AsDouble ();
+            return this.addressValue.AsDouble ();
         }
         public override void SetFromObject(object value) {
             // The unbox needs a boxed UIntPtr exactly; any other boxed type throws
-            // InvalidCastException. The address is stored before the target is rebuilt from it, so
-            // typed reads follow the new address.
+            // InvalidCastException. The address is stored before addressValue is rebuilt from it,
+            // so typed reads follow the new address.
             this.address = (nuint)value;
-            this.target = CreateFromPointer (this.address);
+            this.addressValue = CreateFromPointer (this.address);
         }
         public override sbyte AsSByte() {
-            return target.AsSByte ();
+            return addressValue.AsSByte ();
         }
         public override short AsInt16() {
-            return target.AsInt16 ();
+            return addressValue.AsInt16 ();
         }
         public override int AsInt32() {
-            return target.AsInt32 ();
+            return addressValue.AsInt32 ();
         }
         public override BytecodeInterpreter.StackValue Clone() {
-            return new BytecodeInterpreter.IndirectLoader(this.address);
+            return new BytecodeInterpreter.UIntPtrValue(this.address);
         }
         public override bool AsBoolean() {
-            // This tests the address itself rather than asking the target.
+            // This tests the address itself rather than asking addressValue.
             return this.address != System.UIntPtr.Zero;
         }
         public override nint AsIntPtr() {
-            return target.AsIntPtr ();
+            return addressValue.AsIntPtr ();
         }
         public override ulong AsUInt64() {
-            return target.AsUInt64 ();
+            return addressValue.AsUInt64 ();
         }
     }
     private sealed class ArrayAccessor : BytecodeInterpreter.MemberAccessor {
@@ -123,21 +123,21 @@ public partial class BytecodeInterpreter {
             this.index = index;
         }
     }
-    private sealed partial class TypedObjectAccessor : BytecodeInterpreter.StackValue {
+    private sealed partial class TypedObjectValue : BytecodeInterpreter.StackValue {
         private System.Type valueType;
         private object boxedValue;
-        public TypedObjectAccessor(object value, System.Type type) {
+        public TypedObjectValue(object value, System.Type type) {
             this.boxedValue = value;
             this.valueType = type;
         }
         public override BytecodeInterpreter.StackValue Clone() {
-            return new BytecodeInterpreter.TypedObjectAccessor(this.boxedValue, this.valueType);
+            return new BytecodeInterpreter.TypedObjectValue(this.boxedValue, this.valueType);
         }
         public override unsafe BytecodeInterpreter.ExprNode CreateWrapper() {
             // Only a System.Reflection.Pointer box can be unboxed here. A null box becomes a zero
             // pointer rather than an error.
             nint pointer = ((boxedValue != null)? new System.IntPtr(System.Reflection.Pointer.Unbox(boxedValue)): System.IntPtr.Zero );
-            return new BytecodeInterpreter.ArithmeticOperations(pointer);
+            return new BytecodeInterpreter.IntPtrValue(pointer);
         }
         public override object GetBoxed() {
             return this.boxedValue;
@@ -173,9 +173,9 @@ public partial class BytecodeInterpreter {
             this.destination = destination;
         }
     }
-    private sealed class ReturnSignal : BytecodeInterpreter.ExprNode {
+    private sealed class VolatileWrapper : BytecodeInterpreter.ExprNode {
         private BytecodeInterpreter.StackValue inner;
-        public ReturnSignal(BytecodeInterpreter.StackValue inner) {
+        public VolatileWrapper(BytecodeInterpreter.StackValue inner) {
             this.inner = inner;
         }
         public override System.Type GetValueType() {

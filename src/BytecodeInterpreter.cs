@@ -4,13 +4,13 @@ using System.Runtime.InteropServices;
 
 public partial class BytecodeInterpreter
 {
-    private sealed partial class EnumValueAccessor : ExprNode
+    private sealed partial class EnumValue : ExprNode
     {
         private Enum enumValue;
 
         private StackValue inner;
 
-        public EnumValueAccessor(Enum value)
+        public EnumValue(Enum value)
         {
             this.SetFromObject(value);
         }
@@ -22,11 +22,11 @@ public partial class BytecodeInterpreter
 
         public override StackValue Clone()
         {
-            return new EnumValueAccessor(this.enumValue);
+            return new EnumValue(this.enumValue);
         }
 
         /// <summary>
-        /// Enums of 32 bits or fewer give an Int32Value and 64-bit ones an ArithmeticOps. Unsigned
+        /// Enums of 32 bits or fewer give an Int32Value and 64-bit ones an Int64Value. Unsigned
         /// ones keep their bits, so a uint enum of 0xFFFFFFFF gives -1.
         /// </summary>
         private StackValue CreateFromEnum(Enum value)
@@ -34,9 +34,9 @@ public partial class BytecodeInterpreter
             switch (value.GetTypeCode())
             {
                 case TypeCode.Int64:
-                    return new ArithmeticOps(Convert.ToInt64(value));
+                    return new Int64Value(Convert.ToInt64(value));
                 case TypeCode.UInt64:
-                    return new ArithmeticOps((long)Convert.ToUInt64(value));
+                    return new Int64Value((long)Convert.ToUInt64(value));
                 case TypeCode.UInt32:
                     return new Int32Value((int)Convert.ToUInt32(value));
                 default:
@@ -170,11 +170,11 @@ public partial class BytecodeInterpreter
         }
     }
 
-    private sealed partial class ComparisonOperator : ExprNode
+    private sealed partial class DoubleValue : ExprNode
     {
         private double storedDouble;
 
-        public ComparisonOperator(double value)
+        public DoubleValue(double value)
         {
             this.storedDouble = value;
         }
@@ -196,7 +196,7 @@ public partial class BytecodeInterpreter
 
         public static StackValue Negate(StackValue value)
         {
-            return new ComparisonOperator(-value.AsDouble());
+            return new DoubleValue(-value.AsDouble());
         }
 
         public override object GetBoxed()
@@ -206,7 +206,7 @@ public partial class BytecodeInterpreter
 
         public static StackValue WrapCopy(StackValue value)
         {
-            return new ComparisonOperator(value.AsDouble());
+            return new DoubleValue(value.AsDouble());
         }
 
         public override long AsInt64()
@@ -272,7 +272,7 @@ public partial class BytecodeInterpreter
         /// </summary>
         public static StackValue Remainder(StackValue left, StackValue right)
         {
-            return new ComparisonOperator(left.AsDouble() % right.AsDouble());
+            return new DoubleValue(left.AsDouble() % right.AsDouble());
         }
 
         public override uint AsUInt32()
@@ -287,7 +287,7 @@ public partial class BytecodeInterpreter
 
         public static StackValue Add(StackValue left, StackValue right)
         {
-            return new ComparisonOperator(left.AsDouble() + right.AsDouble());
+            return new DoubleValue(left.AsDouble() + right.AsDouble());
         }
 
         public override short AsInt16()
@@ -337,7 +337,7 @@ public partial class BytecodeInterpreter
                 }
             }
             // The flags go into the result's stored Int32 and not into its value.
-            StackValue result = new ArithmeticOps((long)raw);
+            StackValue result = new Int64Value((long)raw);
             result.WriteInt32(flags);
             return result;
         }
@@ -368,7 +368,7 @@ public partial class BytecodeInterpreter
             {
                 result = raw;
             }
-            return new ComparisonOperator(result);
+            return new DoubleValue(result);
         }
 
         /// <summary>
@@ -376,7 +376,7 @@ public partial class BytecodeInterpreter
         /// </summary>
         public static StackValue Divide(StackValue left, StackValue right)
         {
-            return new ComparisonOperator(left.AsDouble() / right.AsDouble());
+            return new DoubleValue(left.AsDouble() / right.AsDouble());
         }
 
         /// <summary>
@@ -389,7 +389,7 @@ public partial class BytecodeInterpreter
 
         public override StackValue Clone()
         {
-            return new ComparisonOperator(this.storedDouble);
+            return new DoubleValue(this.storedDouble);
         }
 
         public override sbyte AsSByte()
@@ -404,7 +404,7 @@ public partial class BytecodeInterpreter
 
         public static StackValue Multiply(StackValue left, StackValue right)
         {
-            return new ComparisonOperator(left.AsDouble() * right.AsDouble());
+            return new DoubleValue(left.AsDouble() * right.AsDouble());
         }
     }
 
@@ -699,11 +699,11 @@ public partial class BytecodeInterpreter
         public abstract int GetValue();
     }
 
-    private sealed class ArithmeticOps : ExprNode
+    private sealed class Int64Value : ExprNode
     {
         private long storedInt64;
 
-        public ArithmeticOps(long value)
+        public Int64Value(long value)
         {
             this.storedInt64 = value;
         }
@@ -720,7 +720,7 @@ public partial class BytecodeInterpreter
 
         public override StackValue Clone()
         {
-            return new ArithmeticOps(this.storedInt64);
+            return new Int64Value(this.storedInt64);
         }
 
         public override int AsInt32()
@@ -764,11 +764,11 @@ public partial class BytecodeInterpreter
         }
     }
 
-    private sealed class ArithmeticOperations : ExprNode
+    private sealed class IntPtrValue : ExprNode
     {
         private nint storedIntPtr;
 
-        public ArithmeticOperations(nint value)
+        public IntPtrValue(nint value)
         {
             this.storedIntPtr = value;
         }
@@ -785,7 +785,7 @@ public partial class BytecodeInterpreter
 
         public override StackValue Clone()
         {
-            return new ArithmeticOperations(this.storedIntPtr);
+            return new IntPtrValue(this.storedIntPtr);
         }
     }
 }

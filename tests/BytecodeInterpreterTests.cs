@@ -13,19 +13,19 @@ public partial class BytecodeInterpreter
             EvalStack stack = new EvalStack();
             stack.Add(new Int16Value(-5));
             stack.Add(new ByteValue(200));
-            stack.Add(new TypedObjectAccessor(null, typeof(int*)));
-            ReturnSignal signal = new ReturnSignal(new Int32Value(1));
-            stack.Add(signal);
+            stack.Add(new TypedObjectValue(null, typeof(int*)));
+            VolatileWrapper wrapper = new VolatileWrapper(new Int32Value(1));
+            stack.Add(wrapper);
 
             Assert.Equal(-5, Assert.IsType<Int32Value>(stack.GetItem(0)).AsInt32());
             Assert.Equal(200, Assert.IsType<Int32Value>(stack.GetItem(1)).AsInt32());
-            Assert.Equal(IntPtr.Zero, Assert.IsType<ArithmeticOperations>(stack.GetItem(2)).AsIntPtr());
-            Assert.Same(signal, stack.GetLast());
+            Assert.Equal(IntPtr.Zero, Assert.IsType<IntPtrValue>(stack.GetItem(2)).AsIntPtr());
+            Assert.Same(wrapper, stack.GetLast());
             Assert.Equal(200, stack.GetItem(-2).AsInt32());
             stack.SetItem(-3, new Int32Value(7));
             Assert.Equal(7, stack.GetItem(0).AsInt32());
 
-            Assert.Same(signal, stack.RemoveLast());
+            Assert.Same(wrapper, stack.RemoveLast());
             Assert.Equal(3, stack.GetValue());
             stack.SetValue(2);
             Assert.Null(stack.GetItem(1));
@@ -52,8 +52,8 @@ public partial class BytecodeInterpreter
             Assert.Equal(44, new Int32Value(300).AsByte());
             Assert.Equal(4294967295u, new Int32Value(-1).AsUInt32());
             Assert.Equal(ulong.MaxValue, new Int32Value(-1).AsUInt64());
-            Assert.Equal(5, new ArithmeticOps(0x100000005).AsInt32());
-            Assert.Equal(ulong.MaxValue, new ArithmeticOps(-1).AsUInt64());
+            Assert.Equal(5, new Int64Value(0x100000005).AsInt32());
+            Assert.Equal(ulong.MaxValue, new Int64Value(-1).AsUInt64());
 
             Int32Value value = new Int32Value(0);
             value.SetFromObject(2.5);
@@ -64,31 +64,31 @@ public partial class BytecodeInterpreter
         [Fact]
         public void DoubleArithmeticFollowsFloatingPointRules()
         {
-            StackValue seven = new ComparisonOperator(7);
+            StackValue seven = new DoubleValue(7);
             StackValue three = new Int32Value(3);
             StackValue zero = new Int32Value(0);
-            Assert.Equal(10.0, ComparisonOperator.Add(seven, three).AsDouble());
-            Assert.Equal(21.0, ComparisonOperator.Multiply(seven, three).AsDouble());
-            Assert.Equal(double.PositiveInfinity, ComparisonOperator.Divide(seven, zero).AsDouble());
-            Assert.True(double.IsNaN(ComparisonOperator.Remainder(seven, zero).AsDouble()));
-            Assert.Equal(-1.0, ComparisonOperator.Remainder(ComparisonOperator.Negate(seven), three).AsDouble());
-            Assert.True(new ComparisonOperator(double.NaN).AsBoolean());
+            Assert.Equal(10.0, DoubleValue.Add(seven, three).AsDouble());
+            Assert.Equal(21.0, DoubleValue.Multiply(seven, three).AsDouble());
+            Assert.Equal(double.PositiveInfinity, DoubleValue.Divide(seven, zero).AsDouble());
+            Assert.True(double.IsNaN(DoubleValue.Remainder(seven, zero).AsDouble()));
+            Assert.Equal(-1.0, DoubleValue.Remainder(DoubleValue.Negate(seven), three).AsDouble());
+            Assert.True(new DoubleValue(double.NaN).AsBoolean());
 
-            ArithmeticOps allBits = new ArithmeticOps(-1);
-            Assert.Equal(-1.0, ComparisonOperator.FromUInt64(allBits).AsDouble());
+            Int64Value allBits = new Int64Value(-1);
+            Assert.Equal(-1.0, DoubleValue.FromUInt64(allBits).AsDouble());
             allBits.WriteInt32(4);
-            Assert.Equal(1.8446744073709552E+19, ComparisonOperator.FromUInt64(allBits).AsDouble());
+            Assert.Equal(1.8446744073709552E+19, DoubleValue.FromUInt64(allBits).AsDouble());
         }
 
         [Fact]
         public void EnumsConvertThroughTheirNumberAndMethodsGiveTheirEntryPoint()
         {
-            EnumValueAccessor value = new EnumValueAccessor(Color.Green);
+            EnumValue value = new EnumValue(Color.Green);
             Assert.Equal(2.0, value.AsDouble());
             value.SetFromObject(Color.Red);
             Assert.Equal(1u, value.AsUInt32());
-            Assert.Equal(-1.0, new EnumValueAccessor(Mask.All).AsDouble());
-            Assert.Equal(-1.0, new EnumValueAccessor(Wide.All).AsDouble());
+            Assert.Equal(-1.0, new EnumValue(Mask.All).AsDouble());
+            Assert.Equal(-1.0, new EnumValue(Wide.All).AsDouble());
             Assert.Throws<ArgumentException>(() => value.SetFromObject(null));
             Assert.Throws<InvalidCastException>(() => value.SetFromObject(3));
 
@@ -110,10 +110,10 @@ public partial class BytecodeInterpreter
         [Fact]
         public void ComparisonsSetEqualAndLessFlags()
         {
-            Assert.Equal(8, ComparisonOperator.CompareDoubles(new Int32Value(2), new ComparisonOperator(2)).AsInt32());
-            Assert.Equal(64, ComparisonOperator.CompareDoubles(new Int32Value(1), new ComparisonOperator(2)).AsInt32());
-            Assert.Equal(0, ComparisonOperator.CompareDoubles(new Int32Value(3), new ComparisonOperator(2)).AsInt32());
-            Assert.Equal(0, ComparisonOperator.CompareDoubles(new ComparisonOperator(double.NaN), new Int32Value(2)).AsInt32());
+            Assert.Equal(8, DoubleValue.CompareDoubles(new Int32Value(2), new DoubleValue(2)).AsInt32());
+            Assert.Equal(64, DoubleValue.CompareDoubles(new Int32Value(1), new DoubleValue(2)).AsInt32());
+            Assert.Equal(0, DoubleValue.CompareDoubles(new Int32Value(3), new DoubleValue(2)).AsInt32());
+            Assert.Equal(0, DoubleValue.CompareDoubles(new DoubleValue(double.NaN), new Int32Value(2)).AsInt32());
 
             Assert.Equal(64, Int32Value.CombineOr(new Int32Value(-1), new Int32Value(1)).AsInt32());
             Assert.Equal(0, Int32Value.CombineOr(new Int32Value(-1), Flagged(new Int32Value(1), 4)).AsInt32());
@@ -128,14 +128,14 @@ public partial class BytecodeInterpreter
         [Fact]
         public void CastAndCoerceChecksReportFlags()
         {
-            Assert.Equal(8, StackValue.CastToType(new TypedObjectAccessor(null, typeof(string)), typeof(string)).AsInt32());
+            Assert.Equal(8, StackValue.CastToType(new TypedObjectValue(null, typeof(string)), typeof(string)).AsInt32());
             Assert.Equal(8, StackValue.CastToType(new Int32Value(1), typeof(ValueType)).AsInt32());
             Assert.Equal(0, StackValue.CastToType(new Int32Value(1), typeof(string)).AsInt32());
 
-            Assert.Equal(16, StackValue.CoerceToInt32(new ComparisonOperator(double.NaN)).AsInt32());
-            Assert.Equal(16, StackValue.CoerceToInt32(new ComparisonOperator(double.NegativeInfinity)).AsInt32());
-            Assert.Equal(0, StackValue.CoerceToInt32(new ComparisonOperator(1e300)).AsInt32());
-            Assert.Equal(16, StackValue.CoerceToInt32(Flagged(new ComparisonOperator(1e300), 4)).AsInt32());
+            Assert.Equal(16, StackValue.CoerceToInt32(new DoubleValue(double.NaN)).AsInt32());
+            Assert.Equal(16, StackValue.CoerceToInt32(new DoubleValue(double.NegativeInfinity)).AsInt32());
+            Assert.Equal(0, StackValue.CoerceToInt32(new DoubleValue(1e300)).AsInt32());
+            Assert.Equal(16, StackValue.CoerceToInt32(Flagged(new DoubleValue(1e300), 4)).AsInt32());
         }
 
         [Fact]
@@ -147,16 +147,16 @@ public partial class BytecodeInterpreter
             Assert.Equal(16, Int16Value.ReduceToShort(new Int32Value(-1)).ReadInt32());
             Assert.Equal(0, Int16Value.ReduceToShort(new Int32Value(5)).ReadInt32());
 
-            StackValue signed = ComparisonOperator.ToLongValue(new ComparisonOperator(-5));
+            StackValue signed = DoubleValue.ToLongValue(new DoubleValue(-5));
             Assert.Equal(-5L, signed.AsInt64());
             Assert.Equal(0, signed.ReadInt32());
-            Assert.Equal(16, ComparisonOperator.ToLongValue(new ComparisonOperator(1e19)).ReadInt32());
+            Assert.Equal(16, DoubleValue.ToLongValue(new DoubleValue(1e19)).ReadInt32());
 
-            StackValue unsigned = ComparisonOperator.ToLongValue(Flagged(new ComparisonOperator(1e19), 4));
+            StackValue unsigned = DoubleValue.ToLongValue(Flagged(new DoubleValue(1e19), 4));
             Assert.Equal(10000000000000000000UL, unsigned.AsUInt64());
             Assert.Equal(0, unsigned.ReadInt32());
-            Assert.Equal(15000000000000000000UL, ComparisonOperator.ToLongValue(Flagged(new ComparisonOperator(1.5e19), 4)).AsUInt64());
-            Assert.Equal(16, ComparisonOperator.ToLongValue(Flagged(new ComparisonOperator(-1), 4)).ReadInt32());
+            Assert.Equal(15000000000000000000UL, DoubleValue.ToLongValue(Flagged(new DoubleValue(1.5e19), 4)).AsUInt64());
+            Assert.Equal(16, DoubleValue.ToLongValue(Flagged(new DoubleValue(-1), 4)).ReadInt32());
         }
     }
 
@@ -175,14 +175,14 @@ public partial class BytecodeInterpreter
         }
 
         [Fact]
-        public void IndirectLoaderReadsItsAddress()
+        public void UIntPtrValueReadsItsAddress()
         {
-            IndirectLoader loader = new IndirectLoader(0x1234);
-            Assert.Equal(0x1234L, loader.AsInt64());
-            Assert.Equal(0x34, loader.AsByte());
-            Assert.True(loader.AsBoolean());
-            Assert.False(new IndirectLoader(0).AsBoolean());
-            Assert.Throws<InvalidCastException>(() => loader.SetFromObject(0x1234L));
+            UIntPtrValue pointer = new UIntPtrValue(0x1234);
+            Assert.Equal(0x1234L, pointer.AsInt64());
+            Assert.Equal(0x34, pointer.AsByte());
+            Assert.True(pointer.AsBoolean());
+            Assert.False(new UIntPtrValue(0).AsBoolean());
+            Assert.Throws<InvalidCastException>(() => pointer.SetFromObject(0x1234L));
         }
 
         [Fact]
@@ -193,10 +193,10 @@ public partial class BytecodeInterpreter
             {
                 Marshal.StructureToPtr(new Pair { First = 3, Second = 9 }, memory, false);
                 FieldInfo second = typeof(Pair).GetField("Second");
-                Assert.Equal(9, new FieldAccessor(second, new IndirectLoader((nuint)(nint)memory)).GetBoxed());
+                Assert.Equal(9, new FieldAccessor(second, new UIntPtrValue((nuint)(nint)memory)).GetBoxed());
 
                 EvalStack stack = new EvalStack();
-                stack.Add(new TypedObjectAccessor(Pointer.Box((void*)memory, typeof(Pair*)), typeof(Pair*)));
+                stack.Add(new TypedObjectValue(Pointer.Box((void*)memory, typeof(Pair*)), typeof(Pair*)));
                 Assert.Equal(9, new FieldAccessor(second, stack.GetLast()).GetBoxed());
             }
             finally
@@ -220,7 +220,7 @@ public partial class BytecodeInterpreter
         public void FieldAccessorWritesClassFieldsAndStructsInArrays()
         {
             Holder holder = new Holder();
-            FieldAccessor count = new FieldAccessor(typeof(Holder).GetField("Count"), new TypedObjectAccessor(holder, typeof(Holder)));
+            FieldAccessor count = new FieldAccessor(typeof(Holder).GetField("Count"), new TypedObjectValue(holder, typeof(Holder)));
             count.SetFromObject(5);
             Assert.Equal(5, holder.Count);
             Assert.Equal(5, count.GetBoxed());
@@ -241,15 +241,15 @@ public partial class BytecodeInterpreter
         }
 
         [Fact]
-        public void ReturnSignalGoesThroughWhatItWrapsAndIsNeverCloned()
+        public void VolatileWrapperGoesThroughWhatItWrapsAndIsNeverCloned()
         {
             int[] cells = new int[1];
-            ReturnSignal signal = new ReturnSignal(new ArrayAccessor(cells, 0));
-            signal.SetFromObject(4);
+            VolatileWrapper wrapper = new VolatileWrapper(new ArrayAccessor(cells, 0));
+            wrapper.SetFromObject(4);
             Assert.Equal(4, cells[0]);
             cells[0] = 6;
-            Assert.Equal(6, signal.AsInt32());
-            Assert.Throws<InvalidOperationException>(() => signal.Clone());
+            Assert.Equal(6, wrapper.AsInt32());
+            Assert.Throws<InvalidOperationException>(() => wrapper.Clone());
         }
     }
 }

@@ -372,9 +372,9 @@ public partial class BytecodeInterpreter {
                 flags |= 64;
             }
 
-            // The flags are written through WriteInt32, separately from the value the result
+            // The flags are written through WriteFlags, separately from the value the result
             // holds.
-            result.WriteInt32(flags);
+            result.WriteFlags(flags);
             return result;
         }
         public override byte AsByte() {
@@ -387,11 +387,11 @@ public partial class BytecodeInterpreter {
         public override object GetBoxed() {
             return this.intValue;
         }
-        public static BytecodeInterpreter.StackValue CombineOr(BytecodeInterpreter.StackValue left, BytecodeInterpreter.StackValue right) {
+        public static BytecodeInterpreter.StackValue CompareInt32(BytecodeInterpreter.StackValue left, BytecodeInterpreter.StackValue right) {
             int flags = 0;
             // Bit 4 of the right operand selects an unsigned comparison. With left -1 and right 1,
             // the unsigned path sets no flag, while the signed path sets 64.
-            if ((right.ReadInt32 () & 4) != 0) {
+            if ((right.ReadFlags () & 4) != 0) {
                 uint leftValue = left.AsUInt32 ();
                 uint rightValue = right.AsUInt32 ();
                 if (leftValue == rightValue)

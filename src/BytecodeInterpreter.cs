@@ -150,7 +150,7 @@ public partial class BytecodeInterpreter
                 flags |= 16;
             }
             StackValue result = new Int32Value((short)raw);
-            result.WriteInt32(flags);
+            result.WriteFlags(flags);
             return result;
         }
 
@@ -307,7 +307,7 @@ public partial class BytecodeInterpreter
 
         /// <summary>
         /// Converts a double to a 64-bit result and reports overflow through bit 16 of the result's
-        /// stored Int32. Bit 4 on the input selects the unsigned range, (-1, 2^64) exclusive.
+        /// status flags. Bit 4 on the input selects the unsigned range, (-1, 2^64) exclusive.
         /// Otherwise the signed range applies. The conversion runs before the check, so an
         /// out-of-range input still yields a value; callers must test the flag.
         /// </summary>
@@ -316,7 +316,7 @@ public partial class BytecodeInterpreter
             double number = value.AsDouble();
             ulong raw = (ulong)(long)number;
             int flags = 0;
-            if ((value.ReadInt32() & 4) != 0)
+            if ((value.ReadFlags() & 4) != 0)
             {
                 if (!(number > -1.0 && number < 1.8446744073709552E+19))
                 {
@@ -336,9 +336,9 @@ public partial class BytecodeInterpreter
                     flags |= 16;
                 }
             }
-            // The flags go into the result's stored Int32 and not into its value.
+            // The flags are stored beside the result's value, not in it.
             StackValue result = new Int64Value((long)raw);
-            result.WriteInt32(flags);
+            result.WriteFlags(flags);
             return result;
         }
 
@@ -360,7 +360,7 @@ public partial class BytecodeInterpreter
         {
             ulong raw = value.AsUInt64();
             double result;
-            if ((value.ReadInt32() & 4) == 0)
+            if ((value.ReadFlags() & 4) == 0)
             {
                 result = (long)raw;
             }
@@ -414,7 +414,7 @@ public partial class BytecodeInterpreter
         /// Holds the status flags written by the conversion and comparison helpers. It is separate
         /// from the value itself.
         /// </summary>
-        private int storedInt32;
+        private int statusFlags;
 
         public abstract void SetFromObject(object value);
 
@@ -426,10 +426,10 @@ public partial class BytecodeInterpreter
         /// Returns only flags, never a converted number. Bit 16 marks NaN or infinity. Bit 4 on the
         /// input picks the single-precision check over the double one.
         /// </summary>
-        public static StackValue CoerceToInt32(StackValue value)
+        public static StackValue CheckFinite(StackValue value)
         {
             int flags = 0;
-            if ((value.ReadInt32() & 4) != 0)
+            if ((value.ReadFlags() & 4) != 0)
             {
                 float single = value.AsSingle();
                 if (float.IsNaN(single) || float.IsInfinity(single))
@@ -523,9 +523,9 @@ public partial class BytecodeInterpreter
             return Convert.ToInt64(this.GetBoxed());
         }
 
-        public virtual void WriteInt32(int value)
+        public virtual void WriteFlags(int value)
         {
-            this.storedInt32 = value;
+            this.statusFlags = value;
         }
 
         public virtual ushort AsUInt16()
@@ -564,9 +564,9 @@ public partial class BytecodeInterpreter
             return false;
         }
 
-        public virtual int ReadInt32()
+        public virtual int ReadFlags()
         {
-            return this.storedInt32;
+            return this.statusFlags;
         }
 
         public virtual ulong AsUInt64()

@@ -76,7 +76,7 @@ public partial class BytecodeInterpreter
 
             Int64Value allBits = new Int64Value(-1);
             Assert.Equal(-1.0, DoubleValue.FromUInt64(allBits).AsDouble());
-            allBits.WriteInt32(4);
+            allBits.WriteFlags(4);
             Assert.Equal(1.8446744073709552E+19, DoubleValue.FromUInt64(allBits).AsDouble());
         }
 
@@ -103,7 +103,7 @@ public partial class BytecodeInterpreter
     {
         private static StackValue Flagged(StackValue value, int flags)
         {
-            value.WriteInt32(flags);
+            value.WriteFlags(flags);
             return value;
         }
 
@@ -115,27 +115,27 @@ public partial class BytecodeInterpreter
             Assert.Equal(0, DoubleValue.CompareDoubles(new Int32Value(3), new DoubleValue(2)).AsInt32());
             Assert.Equal(0, DoubleValue.CompareDoubles(new DoubleValue(double.NaN), new Int32Value(2)).AsInt32());
 
-            Assert.Equal(64, Int32Value.CombineOr(new Int32Value(-1), new Int32Value(1)).AsInt32());
-            Assert.Equal(0, Int32Value.CombineOr(new Int32Value(-1), Flagged(new Int32Value(1), 4)).AsInt32());
-            Assert.Equal(8, Int32Value.CombineOr(new Int32Value(-1), Flagged(new Int32Value(-1), 4)).AsInt32());
+            Assert.Equal(64, Int32Value.CompareInt32(new Int32Value(-1), new Int32Value(1)).AsInt32());
+            Assert.Equal(0, Int32Value.CompareInt32(new Int32Value(-1), Flagged(new Int32Value(1), 4)).AsInt32());
+            Assert.Equal(8, Int32Value.CompareInt32(new Int32Value(-1), Flagged(new Int32Value(-1), 4)).AsInt32());
 
             StackValue nor = Int32Value.CombineNor(new Int32Value(0), new Int32Value(0));
             Assert.Equal(0xFFFFFFFFu, nor.AsUInt32());
-            Assert.Equal(64, nor.ReadInt32());
-            Assert.Equal(8, Int32Value.CombineNor(new Int32Value(-1), new Int32Value(5)).ReadInt32());
+            Assert.Equal(64, nor.ReadFlags());
+            Assert.Equal(8, Int32Value.CombineNor(new Int32Value(-1), new Int32Value(5)).ReadFlags());
         }
 
         [Fact]
-        public void CastAndCoerceChecksReportFlags()
+        public void CastAndFiniteChecksReportFlags()
         {
             Assert.Equal(8, StackValue.CastToType(new TypedObjectValue(null, typeof(string)), typeof(string)).AsInt32());
             Assert.Equal(8, StackValue.CastToType(new Int32Value(1), typeof(ValueType)).AsInt32());
             Assert.Equal(0, StackValue.CastToType(new Int32Value(1), typeof(string)).AsInt32());
 
-            Assert.Equal(16, StackValue.CoerceToInt32(new DoubleValue(double.NaN)).AsInt32());
-            Assert.Equal(16, StackValue.CoerceToInt32(new DoubleValue(double.NegativeInfinity)).AsInt32());
-            Assert.Equal(0, StackValue.CoerceToInt32(new DoubleValue(1e300)).AsInt32());
-            Assert.Equal(16, StackValue.CoerceToInt32(Flagged(new DoubleValue(1e300), 4)).AsInt32());
+            Assert.Equal(16, StackValue.CheckFinite(new DoubleValue(double.NaN)).AsInt32());
+            Assert.Equal(16, StackValue.CheckFinite(new DoubleValue(double.NegativeInfinity)).AsInt32());
+            Assert.Equal(0, StackValue.CheckFinite(new DoubleValue(1e300)).AsInt32());
+            Assert.Equal(16, StackValue.CheckFinite(Flagged(new DoubleValue(1e300), 4)).AsInt32());
         }
 
         [Fact]
@@ -143,20 +143,20 @@ public partial class BytecodeInterpreter
         {
             StackValue reduced = Int16Value.ReduceToShort(new Int32Value(70000));
             Assert.Equal(4464, reduced.AsInt32());
-            Assert.Equal(16, reduced.ReadInt32());
-            Assert.Equal(16, Int16Value.ReduceToShort(new Int32Value(-1)).ReadInt32());
-            Assert.Equal(0, Int16Value.ReduceToShort(new Int32Value(5)).ReadInt32());
+            Assert.Equal(16, reduced.ReadFlags());
+            Assert.Equal(16, Int16Value.ReduceToShort(new Int32Value(-1)).ReadFlags());
+            Assert.Equal(0, Int16Value.ReduceToShort(new Int32Value(5)).ReadFlags());
 
             StackValue signed = DoubleValue.ToLongValue(new DoubleValue(-5));
             Assert.Equal(-5L, signed.AsInt64());
-            Assert.Equal(0, signed.ReadInt32());
-            Assert.Equal(16, DoubleValue.ToLongValue(new DoubleValue(1e19)).ReadInt32());
+            Assert.Equal(0, signed.ReadFlags());
+            Assert.Equal(16, DoubleValue.ToLongValue(new DoubleValue(1e19)).ReadFlags());
 
             StackValue unsigned = DoubleValue.ToLongValue(Flagged(new DoubleValue(1e19), 4));
             Assert.Equal(10000000000000000000UL, unsigned.AsUInt64());
-            Assert.Equal(0, unsigned.ReadInt32());
+            Assert.Equal(0, unsigned.ReadFlags());
             Assert.Equal(15000000000000000000UL, DoubleValue.ToLongValue(Flagged(new DoubleValue(1.5e19), 4)).AsUInt64());
-            Assert.Equal(16, DoubleValue.ToLongValue(Flagged(new DoubleValue(-1), 4)).ReadInt32());
+            Assert.Equal(16, DoubleValue.ToLongValue(Flagged(new DoubleValue(-1), 4)).ReadFlags());
         }
     }
 

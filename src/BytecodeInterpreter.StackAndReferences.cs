@@ -1,7 +1,7 @@
 using System.Reflection;
 
 public partial class BytecodeInterpreter {
-    private sealed partial class UIntPtrValue : BytecodeInterpreter.ExprNode {
+    private sealed partial class UIntPtrValue : BytecodeInterpreter.StackEntry {
         private nuint address;
         private BytecodeInterpreter.StackValue addressValue;
         public UIntPtrValue(nuint address) {
@@ -133,7 +133,7 @@ public partial class BytecodeInterpreter {
         public override BytecodeInterpreter.StackValue Clone() {
             return new BytecodeInterpreter.TypedObjectValue(this.boxedValue, this.valueType);
         }
-        public override unsafe BytecodeInterpreter.ExprNode CreateWrapper() {
+        public override unsafe BytecodeInterpreter.StackEntry ToStackEntry() {
             // Only a System.Reflection.Pointer box can be unboxed here. A null box becomes a zero
             // pointer rather than an error.
             nint pointer = ((boxedValue != null)? new System.IntPtr(System.Reflection.Pointer.Unbox(boxedValue)): System.IntPtr.Zero );
@@ -173,7 +173,7 @@ public partial class BytecodeInterpreter {
             this.destination = destination;
         }
     }
-    private sealed class VolatileWrapper : BytecodeInterpreter.ExprNode {
+    private sealed class VolatileWrapper : BytecodeInterpreter.StackEntry {
         private BytecodeInterpreter.StackValue inner;
         public VolatileWrapper(BytecodeInterpreter.StackValue inner) {
             this.inner = inner;
@@ -275,7 +275,7 @@ public partial class BytecodeInterpreter {
                 index += items.Count - 1;
             return items [index];
         }
-        public override void SetValue(int count) {
+        public override void ReserveSlots(int count) {
             // The reserved slots are inserted at the front and push existing items up. With 2
             // items and count 3, slots 0 to 2 are null and the old items sit at 3 and 4.
             limit = count;
@@ -284,8 +284,8 @@ public partial class BytecodeInterpreter {
             }
         }
         public void Add(BytecodeInterpreter.StackValue value) {
-            // The stack holds the wrapper from CreateWrapper, not the instance that was passed in.
-            items.Add((BytecodeInterpreter.StackValue)value.CreateWrapper ());
+            // The stack holds the entry from ToStackEntry, not the instance that was passed in.
+            items.Add((BytecodeInterpreter.StackValue)value.ToStackEntry ());
         }
         public BytecodeInterpreter.StackValue SetItem(int index, BytecodeInterpreter.StackValue value) {
             if (index < 0)
@@ -308,7 +308,7 @@ public partial class BytecodeInterpreter {
             while (items.Count > this.limit)
                 items.RemoveAt(this.limit);
         }
-        public override int GetValue() {
+        public override int GetCount() {
             return items.Count;
         }
     }
@@ -334,7 +334,7 @@ public partial class BytecodeInterpreter {
             this.instance = instance;
         }
     }
-    private sealed partial class Int32Value : BytecodeInterpreter.ExprNode {
+    private sealed partial class Int32Value : BytecodeInterpreter.StackEntry {
         private int intValue;
         public Int32Value(int value) {
             this.intValue = value;

@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 
 public partial class BytecodeInterpreter
 {
-    private sealed partial class EnumValue : ExprNode
+    private sealed partial class EnumValue : StackEntry
     {
         private Enum enumValue;
 
@@ -154,7 +154,7 @@ public partial class BytecodeInterpreter
             return result;
         }
 
-        public override ExprNode CreateWrapper()
+        public override StackEntry ToStackEntry()
         {
             return new Int32Value(this.AsInt32());
         }
@@ -170,7 +170,7 @@ public partial class BytecodeInterpreter
         }
     }
 
-    private sealed partial class DoubleValue : ExprNode
+    private sealed partial class DoubleValue : StackEntry
     {
         private double storedDouble;
 
@@ -607,13 +607,13 @@ public partial class BytecodeInterpreter
             return Convert.ToChar(this.GetBoxed());
         }
 
-        public virtual ExprNode CreateWrapper()
+        public virtual StackEntry ToStackEntry()
         {
             throw new InvalidOperationException();
         }
     }
 
-    private sealed class MethodBaseValue : ExprNode
+    private sealed class MethodBaseValue : StackEntry
     {
         private MethodBase targetMethod;
 
@@ -670,36 +670,36 @@ public partial class BytecodeInterpreter
             return new ByteValue(this.storedByte);
         }
 
-        public override ExprNode CreateWrapper()
+        public override StackEntry ToStackEntry()
         {
             return new Int32Value(this.storedByte);
         }
     }
 
     /// <summary>
-    /// A value that stands on the evaluation stack as it is, so pushing it neither wraps nor
+    /// A value that stands on the evaluation stack as it is, so pushing it neither converts nor
     /// clones it.
     /// </summary>
-    private abstract class ExprNode : StackValue
+    private abstract class StackEntry : StackValue
     {
-        public override ExprNode CreateWrapper()
+        public override StackEntry ToStackEntry()
         {
             return this;
         }
     }
 
-    private abstract class MemberAccessor : ExprNode
+    private abstract class MemberAccessor : StackEntry
     {
     }
 
     private abstract class ValueStore
     {
-        public abstract void SetValue(int count);
+        public abstract void ReserveSlots(int count);
 
-        public abstract int GetValue();
+        public abstract int GetCount();
     }
 
-    private sealed class Int64Value : ExprNode
+    private sealed class Int64Value : StackEntry
     {
         private long storedInt64;
 
@@ -764,7 +764,7 @@ public partial class BytecodeInterpreter
         }
     }
 
-    private sealed class IntPtrValue : ExprNode
+    private sealed class IntPtrValue : StackEntry
     {
         private nint storedIntPtr;
 

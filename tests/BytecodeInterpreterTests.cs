@@ -8,7 +8,7 @@ public partial class BytecodeInterpreter
     public class EvalStackTests
     {
         [Fact]
-        public void PushesWrappersPopsAndTrimsToReservedSlots()
+        public void PushesStackEntriesPopsAndTrimsToReservedSlots()
         {
             EvalStack stack = new EvalStack();
             stack.Add(new Int16Value(-5));
@@ -26,12 +26,12 @@ public partial class BytecodeInterpreter
             Assert.Equal(7, stack.GetItem(0).AsInt32());
 
             Assert.Same(wrapper, stack.RemoveLast());
-            Assert.Equal(3, stack.GetValue());
-            stack.SetValue(2);
+            Assert.Equal(3, stack.GetCount());
+            stack.ReserveSlots(2);
             Assert.Null(stack.GetItem(1));
             Assert.Equal(7, stack.GetItem(2).AsInt32());
             stack.TrimToLimit();
-            Assert.Equal(2, stack.GetValue());
+            Assert.Equal(2, stack.GetCount());
             stack.RemoveLast();
             stack.RemoveLast();
             Assert.Throws<ArgumentOutOfRangeException>(() => stack.RemoveLast());

@@ -285,7 +285,7 @@ public partial class BytecodeInterpreter {
         }
         public void Add(BytecodeInterpreter.StackValue value) {
             // The stack holds the entry from ToStackEntry, not the instance that was passed in.
-            items.Add((BytecodeInterpreter.StackValue)value.ToStackEntry ());
+            items.Add(value.ToStackEntry ());
         }
         public BytecodeInterpreter.StackValue SetItem(int index, BytecodeInterpreter.StackValue value) {
             if (index < 0)
@@ -294,10 +294,10 @@ public partial class BytecodeInterpreter {
         }
         public BytecodeInterpreter.StackValue GetLast() {
             // An empty stack throws ArgumentOutOfRangeException here and in RemoveLast.
-            return items [(int)(items.Count - (int)1)];
+            return items [items.Count - 1];
         }
         public BytecodeInterpreter.StackValue RemoveLast() {
-            int index = (int)(items.Count - (int)1);
+            int index = items.Count - 1;
             BytecodeInterpreter.StackValue result = items [index];
             items.RemoveAt(index);
             return result;

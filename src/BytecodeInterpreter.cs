@@ -121,7 +121,7 @@ public partial class BytecodeInterpreter
 
         public override int AsInt32()
         {
-            return (int)this.storedInt16;
+            return this.storedInt16;
         }
 
         /// <summary>
@@ -191,7 +191,7 @@ public partial class BytecodeInterpreter
 
         public override char AsChar()
         {
-            return (char)(ushort)this.storedDouble;
+            return (char)this.storedDouble;
         }
 
         public static StackValue Negate(StackValue value)

@@ -537,7 +537,7 @@ public partial class BytecodeInterpreter
         /// Bit 8 means the cast succeeds. A null value always sets it, as does an exact or
         /// assignable type. Any other type gives 0.
         /// </summary>
-        public static StackValue CastToType(StackValue value, Type targetType)
+        public static StackValue CheckCast(StackValue value, Type targetType)
         {
             int flags = 0;
             object boxed = value.GetBoxed();

@@ -128,9 +128,9 @@ public partial class BytecodeInterpreter
         [Fact]
         public void CastAndFiniteChecksReportFlags()
         {
-            Assert.Equal(8, StackValue.CastToType(new TypedObjectValue(null, typeof(string)), typeof(string)).AsInt32());
-            Assert.Equal(8, StackValue.CastToType(new Int32Value(1), typeof(ValueType)).AsInt32());
-            Assert.Equal(0, StackValue.CastToType(new Int32Value(1), typeof(string)).AsInt32());
+            Assert.Equal(8, StackValue.CheckCast(new TypedObjectValue(null, typeof(string)), typeof(string)).AsInt32());
+            Assert.Equal(8, StackValue.CheckCast(new Int32Value(1), typeof(ValueType)).AsInt32());
+            Assert.Equal(0, StackValue.CheckCast(new Int32Value(1), typeof(string)).AsInt32());
 
             Assert.Equal(16, StackValue.CheckFinite(new DoubleValue(double.NaN)).AsInt32());
             Assert.Equal(16, StackValue.CheckFinite(new DoubleValue(double.NegativeInfinity)).AsInt32());

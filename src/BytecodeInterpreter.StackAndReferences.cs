@@ -1,7 +1,7 @@
 using System.Reflection;
 
 public partial class BytecodeInterpreter {
-    private sealed partial class UIntPtrValue : BytecodeInterpreter.StackEntry {
+    private sealed class UIntPtrValue : BytecodeInterpreter.StackEntry {
         private nuint address;
         private BytecodeInterpreter.StackValue addressValue;
         public UIntPtrValue(nuint address) {
@@ -123,7 +123,7 @@ public partial class BytecodeInterpreter {
             this.index = index;
         }
     }
-    private sealed partial class TypedObjectValue : BytecodeInterpreter.StackValue {
+    private sealed class TypedObjectValue : BytecodeInterpreter.StackValue {
         private System.Type valueType;
         private object boxedValue;
         public TypedObjectValue(object value, System.Type type) {
@@ -334,7 +334,7 @@ public partial class BytecodeInterpreter {
             this.instance = instance;
         }
     }
-    private sealed partial class Int32Value : BytecodeInterpreter.StackEntry {
+    private sealed class Int32Value : BytecodeInterpreter.StackEntry {
         private int intValue;
         public Int32Value(int value) {
             this.intValue = value;

@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 
 public partial class BytecodeInterpreter
 {
-    private sealed partial class EnumValue : StackEntry
+    private sealed class EnumValue : StackEntry
     {
         private Enum enumValue;
 
@@ -170,7 +170,7 @@ public partial class BytecodeInterpreter
         }
     }
 
-    private sealed partial class DoubleValue : StackEntry
+    private sealed class DoubleValue : StackEntry
     {
         private double storedDouble;
 
@@ -646,7 +646,7 @@ public partial class BytecodeInterpreter
         }
     }
 
-    private sealed partial class ByteValue : StackValue
+    private sealed class ByteValue : StackValue
     {
         private byte storedByte;
 
